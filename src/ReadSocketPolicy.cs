@@ -1,0 +1,45 @@
+namespace PRIRAVIO.Lineage1
+{
+    /// <summary>
+    /// Decides whether a stalled read should wait and retry, or give up.
+    /// </summary>
+    public class ReadSocketPolicy
+    {
+        int m_suspendCount = 0;
+        int m_continualSuspendCount = 0;
+
+        public void Fail()
+        {
+            m_suspendCount++;
+            m_continualSuspendCount++;
+        }
+
+        public bool IsWaiting(NetworkModule.DownloadMode currentState)
+        {
+            // The limit is ToMinute(5) / 5 = 300 / 5 = 60 consecutive failures. At 5 seconds per
+            // wait, that allows about five minutes of retrying. States before InProgress never
+            // wait.
+            if ((m_continualSuspendCount == ToMinute(5) / 5) || (int)currentState < (int)NetworkModule.DownloadMode.InProgress)
+            {
+                return false;
+            }
+            else
+            {
+                // This blocks the calling thread for 5000 ms.
+                System.Threading.Thread.Sleep(ToMilisecond(5));
+
+                return true;
+            }
+        }
+
+        private int ToMilisecond(int second)
+        {
+            return second * 1000;
+        }
+
+        private int ToMinute(int second)
+        {
+            return second * 60;
+        }
+    }
+}
