@@ -1,5 +1,4 @@
 using System.IO;
-using PackingLibraryWrapper;
 
 namespace PRIRAVIO.Lineage1
 {

@@ -1,4 +1,3 @@
-using PackingLibraryWrapper;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using System;
-using PackingLibraryWrapper;
 using System.Collections;
 
 namespace PRIRAVIO.Lineage1
@@ -13,7 +12,7 @@ namespace PRIRAVIO.Lineage1
         private NetworkModule m_networkModule;
         private PackingModule m_packingModule;
         private NCPingModule m_ncpingModule;
-        private ServerType m_serverType;
+        private ServerType m_serverType = ServerType.LIVE_KOREA;
         private LogManager m_logManager;
         private ResultInfo m_resultInfo;
         private ResultInfoCallback m_resultInfoCallback;
@@ -42,8 +41,8 @@ namespace PRIRAVIO.Lineage1
 
         public bool IsDevServer()
         {
-            // DEV, DEV_BETA and SANDBOX_BETA count as dev servers for packing.
-            return m_serverType == ServerType.DEV || m_serverType == ServerType.DEV_BETA || m_serverType == ServerType.SANDBOX_BETA;
+            // DEV_ALPHA, DEV_BETA and SANDBOX_BETA count as dev servers for packing.
+            return m_serverType == ServerType.DEV_ALPHA || m_serverType == ServerType.DEV_BETA || m_serverType == ServerType.SANDBOX_BETA;
         }
 
         public void SetDownloadProgress(StatusProgress downloadProgress)

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using PackingLibraryWrapper;
 
 namespace PRIRAVIO.Lineage1
 {
@@ -465,7 +464,7 @@ namespace PRIRAVIO.Lineage1
 
         private string GetFileNameFromPath(string filePath)
         {
-            return filePath.Substring(filePath.LastIndexOf('\\') + 1);
+            return Path.GetFileName(filePath);
         }
 
         /// <summary>
