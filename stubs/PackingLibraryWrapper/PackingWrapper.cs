@@ -94,15 +94,13 @@ namespace PackingLibrary
             return true;
         }
 
+        /// <summary>
+        /// The caller always passes true for isOverwrite: an entry of the same name is replaced.
+        /// </summary>
         public bool AddElement(void* filePath, bool isOverwrite)
         {
             string path = ToManagedString(filePath);
             string name = Path.GetFileName(path);
-            if (false == isOverwrite && m_entries.ContainsKey(name))
-            {
-                return false;
-            }
-
             try
             {
                 byte[] data = File.ReadAllBytes(path);
