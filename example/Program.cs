@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using PRIRAVIO.Lineage1;
 
 namespace PRIRAVIO.Lineage1.Example
 {
