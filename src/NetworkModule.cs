@@ -238,9 +238,14 @@ namespace PRIRAVIO.Lineage1
 
                         m_launcherFiles.WriteFileList(m_downloadProcessor.GetCurrentTimestamp());
 
-                        ReceiveData(DownloadType.RESOURCE);
+                        // Resources are asked only after a main pass that ended in CLOSE, so the
+                        // state that a halt or a dropped connection left is what SendResult reads.
+                        if (m_downloadProcessor.GetState() == NetworkModule.DownloadMode.CLOSE)
+                        {
+                            ReceiveData(DownloadType.RESOURCE);
 
-                        m_launcherFiles.WriteResList(m_downloadProcessor.GetCurrentTimestamp());
+                            m_launcherFiles.WriteResList(m_downloadProcessor.GetCurrentTimestamp());
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -509,13 +514,13 @@ namespace PRIRAVIO.Lineage1
 
         private void SendResult()
         {
-            // Cancel takes priority over halt, and anything else is reported as done, including a
-            // loop that stopped early.
+            // Cancel takes priority over halt. Only a stream that ended in CLOSE is reported as
+            // done; a halt or a loop that stopped early is a halt.
             if (m_isCanceled)
             {
                 m_finishInfoCallback?.Invoke(new FinishInfo(FinishInfo.FinishState.CANCELED));
             }
-            else if (m_downloadProcessor.GetState() == NetworkModule.DownloadMode.HALT)
+            else if (m_downloadProcessor.GetState() != NetworkModule.DownloadMode.CLOSE)
             {
                 m_finishInfoCallback?.Invoke(new FinishInfo(FinishInfo.FinishState.HALT));
             }

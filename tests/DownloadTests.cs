@@ -210,28 +210,26 @@ namespace PRIRAVIO.Lineage1.Tests
             Assert.Equal(FinishInfo.FinishState.HALT, Assert.Single(launcher.Finishes));
         }
 
-        [Fact]
-        public void ANameThatClimbsOutOfTheGameFolderIsRefused()
+        /// <summary>
+        /// Runs a download against one connection answered here, for replies the stand-in does not
+        /// send; a connection the client has closed ends the reply.
+        /// </summary>
+        private Launcher DownloadFrom(Action<BinaryReader, BinaryWriter> reply)
         {
-            // The stand-in serves only names found in its folders, so this reply is made here: one
-            // file whose name climbs out, then an empty resource list.
-            string name = "escaped-" + Guid.NewGuid().ToString("N") + ".txt";
-            byte[] wireName = Encoding.UTF8.GetBytes("..\\" + name);
             TcpListener listener = new TcpListener(IPAddress.Loopback, UpdateServer.UPDATE_PORT);
             listener.Start();
             Thread server = new Thread(() =>
             {
-                using (TcpClient client = listener.AcceptTcpClient())
+                try
                 {
-                    BinaryReader reader = new BinaryReader(client.GetStream());
-                    BinaryWriter writer = new BinaryWriter(client.GetStream());
-                    reader.ReadInt32();
-                    writer.Write(IPAddress.HostToNetworkOrder(1));
-                    writer.Write(new byte[] { 1, (byte)wireName.Length });
-                    writer.Write(wireName);
-                    reader.ReadInt32();
-                    writer.Write(0);
-                    reader.ReadBytes(1);
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        reply(new BinaryReader(client.GetStream()), new BinaryWriter(client.GetStream()));
+                        client.GetStream().ReadByte();
+                    }
+                }
+                catch (IOException)
+                {
                 }
             });
             server.Start();
@@ -240,9 +238,46 @@ namespace PRIRAVIO.Lineage1.Tests
             launcher.Run(launcher.Provider.StartDownload);
             server.Join();
             listener.Stop();
+            return launcher;
+        }
+
+        [Fact]
+        public void ANameThatClimbsOutOfTheGameFolderIsRefused()
+        {
+            // One file whose name climbs out, then an empty resource list.
+            string name = "escaped-" + Guid.NewGuid().ToString("N") + ".txt";
+            byte[] wireName = Encoding.UTF8.GetBytes("..\\" + name);
+            Launcher launcher = DownloadFrom((reader, writer) =>
+            {
+                reader.ReadInt32();
+                writer.Write(IPAddress.HostToNetworkOrder(1));
+                writer.Write(new byte[] { 1, (byte)wireName.Length });
+                writer.Write(wireName);
+                reader.ReadInt32();
+                writer.Write(0);
+            });
 
             Assert.Equal(new[] { "FAIL_TO_CREATE_PATH" }, launcher.Errors());
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(launcher.Folder), name)));
+        }
+
+        [Fact]
+        public void AMainListThatHaltsIsReportedAsAHalt()
+        {
+            // A protocol version the client does not speak (2, server id 1), then an empty resource
+            // list if one is asked for.
+            Launcher launcher = DownloadFrom((reader, writer) =>
+            {
+                reader.ReadInt32();
+                writer.Write(IPAddress.HostToNetworkOrder(-(1 << 16 | 2)));
+                if (reader.ReadBytes(4).Length == 4)
+                {
+                    writer.Write(0);
+                }
+            });
+
+            Assert.Equal(FinishInfo.FinishState.HALT, Assert.Single(launcher.Finishes));
+            Assert.Equal(new[] { "MISMATCH_PROTOCOL" }, launcher.Errors());
         }
     }
 }
