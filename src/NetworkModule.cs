@@ -451,8 +451,8 @@ namespace PRIRAVIO.Lineage1
         }
 
         /// <summary>
-        /// Allocates the buffer when it is null. Returns how many bytes arrived, which can be fewer
-        /// than asked.
+        /// Allocates the buffer when it is null. Returns how many bytes arrived, which is fewer
+        /// than asked only when the connection closed first.
         /// </summary>
         public int Recieve(ref byte[] buffer, int length)
         {
@@ -465,6 +465,14 @@ namespace PRIRAVIO.Lineage1
             try
             {
                 recvByte = m_sock.Receive(buffer, length, SocketFlags.None);
+                // A field can arrive in pieces, so the rest is received until the length asked has
+                // arrived or the connection has closed.
+                int pieceByte = recvByte;
+                while (pieceByte > 0 && recvByte < length)
+                {
+                    pieceByte = m_sock.Receive(buffer, recvByte, length - recvByte, SocketFlags.None);
+                    recvByte += pieceByte;
+                }
             }
             catch (System.Net.Sockets.SocketException ex)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -278,6 +279,34 @@ namespace PRIRAVIO.Lineage1.Tests
 
             Assert.Equal(FinishInfo.FinishState.HALT, Assert.Single(launcher.Finishes));
             Assert.Equal(new[] { "MISMATCH_PROTOCOL" }, launcher.Errors());
+        }
+
+        [Fact]
+        public void AFieldThatArrivesInTwoPiecesIsReadWhole()
+        {
+            byte[] data = Encoding.UTF8.GetBytes("split");
+            MemoryStream compressed = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(compressed, CompressionMode.Compress, true))
+            {
+                gzip.Write(data, 0, data.Length);
+            }
+            Launcher launcher = DownloadFrom((reader, writer) =>
+            {
+                reader.ReadInt32();
+                writer.Write(new byte[] { 0, 0 });
+                Thread.Sleep(200);
+                writer.Write(new byte[] { 0, 1, 1, 5 });
+                writer.Write(Encoding.UTF8.GetBytes("s.txt"));
+                writer.Write(IPAddress.HostToNetworkOrder((int)compressed.Length));
+                writer.Write(compressed.ToArray());
+                writer.Write(IPAddress.HostToNetworkOrder(7));
+                reader.ReadInt32();
+                writer.Write(0);
+            });
+
+            Assert.Equal(FinishInfo.FinishState.DONE, Assert.Single(launcher.Finishes));
+            Assert.Equal("split", File.ReadAllText(launcher.PathOf("s.txt")));
+            Assert.Equal(7, launcher.ReadInt("time.dat"));
         }
     }
 }
