@@ -305,13 +305,17 @@ namespace PRIRAVIO.Lineage1
                 }
 
                 // The index is rewritten only when something changed. Source files are deleted
-                // only after WriteIndex, whether or not it succeeds.
+                // only after WriteIndex succeeds; a failed write fails the pack and keeps them.
                 if (indexTransformed == true || packedFiles.Count > 0)
                 {
                     packer.SetOptimizingProgress(m_optimizingProgress);
 
                     bool writeIndexResult = packer.WriteIndex();
                     m_updater.PrintLog("index write result : " + writeIndexResult);
+                    if (writeIndexResult == false)
+                    {
+                        throw new Exception(string.Format("index write failed : {0}", type));
+                    }
 
                     DeleteAllFiles(packedFiles);
                 }
