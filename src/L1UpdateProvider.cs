@@ -111,8 +111,8 @@ namespace PRIRAVIO.Lineage1
             AsyncDelegateCaller caller = result.AsyncState as AsyncDelegateCaller;
             // The result callback runs on the worker thread, not the caller's.
             m_resultInfoCallback?.Invoke(m_resultInfo);
-            // EndInvoke would rethrow an exception from the body. Download and recovery catch
-            // their own exceptions, but packing is invoked directly and does not.
+            // EndInvoke would rethrow an exception from the body, so download, recovery and
+            // packing each catch their own.
             caller.EndInvoke(result);
         }
 
@@ -176,7 +176,19 @@ namespace PRIRAVIO.Lineage1
         {
             m_resultInfo.Reset();
 
-            AsyncDelegateCaller delegateCaller = m_packingModule.StartPacking;
+            AsyncDelegateCaller delegateCaller = () =>
+            {
+                try
+                {
+                    m_packingModule.StartPacking();
+                }
+                catch (Exception e)
+                {
+                    AddExceptionalStatus(ExceptionCode.FAIL_TO_PACK, e.Message);
+                    // The network module holds the same finish callback as the packing module.
+                    m_networkModule.SendException();
+                }
+            };
             delegateCaller.BeginInvoke(WorkingCallback, delegateCaller);
         }
 
