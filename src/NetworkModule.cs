@@ -325,9 +325,17 @@ namespace PRIRAVIO.Lineage1
                 m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 m_sock.ReceiveTimeout = TIME_OUT_SECOND;
                 m_sock.SendTimeout = TIME_OUT_SECOND;
-                IPEndPoint addrDNS = SetIpAddress(m_updateHost1);
-                // The fallback host is tried only when the first name is empty or resolves to no
-                // address, not when the connect fails.
+                IPEndPoint addrDNS = null;
+                try
+                {
+                    addrDNS = SetIpAddress(m_updateHost1);
+                }
+                catch (SocketException) when (string.IsNullOrEmpty(m_updateHost2) == false)
+                {
+                    // Left to the fallback host below.
+                }
+                // The fallback host is tried only when the first name is empty, can't be resolved
+                // or resolves to no address, not when the connect fails.
                 if (addrDNS == null)
                 {
                     addrDNS = SetIpAddress(m_updateHost2);
