@@ -224,11 +224,12 @@ namespace PRIRAVIO.Lineage1
                 FileInfo file = new FileInfo(fileName);
                 // The file is opened in Append mode, so chunks accumulate across calls. The
                 // pre-delete in ProcessName keeps stale bytes out.
-                FileStream writer = file.Open(FileMode.Append, FileAccess.Write);
-
-                // 파일에 원시 데이터를 기록
-                writer.Write(buffer, 0, receivedDataSize);
-                writer.Close();
+                using (FileStream writer = file.Open(FileMode.Append, FileAccess.Write))
+                {
+                    // 파일에 원시 데이터를 기록
+                    writer.Write(buffer, 0, receivedDataSize);
+                    writer.Close();
+                }
 
                 // A decompression failure is recorded and the state stays FILE. The remaining size
                 // is then 0, so the next read length is 0.

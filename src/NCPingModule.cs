@@ -116,13 +116,12 @@ namespace PRIRAVIO.Lineage1
                 foreach (string item in items)
                 {
                     RegistryKey subKeyInner = Registry.LocalMachine.CreateSubKey(string.Format("SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\") + item);
-                    // Only interfaces that have a DHCP default gateway get the value. Keys without
-                    // one are never closed here.
+                    // Only interfaces that have a DHCP default gateway get the value.
                     if (subKeyInner.GetValue("DhcpDefaultGateway") != null)
                     {
                         subKeyInner.SetValue("TcpAckFrequency", m_ncpingValue);
-                        subKeyInner.Close();
                     }
+                    subKeyInner.Close();
                 }
                 subKey.Close();
             }

@@ -345,6 +345,7 @@ namespace PRIRAVIO.Lineage1
             catch(Exception ex)
             {
                 AddException(ExceptionCode.CONNECTION_FAILURE_TO_SERVER, ex.Message);
+                DisconnectSocket();
                 throw ex;
             }
 

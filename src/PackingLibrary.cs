@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using PackingLibrary;
@@ -62,15 +63,19 @@ namespace PRIRAVIO.Lineage1
         public unsafe bool AddElement(string filePath)
         {
             // The path is passed as an ANSI copy in unmanaged memory, so characters outside the
-            // system code page do not survive.
-            return m_packingWrapper.AddElement((void*)Marshal.StringToHGlobalAnsi(filePath), true);
-
+            // system code page do not survive. The copy is freed after the call.
+            IntPtr path = Marshal.StringToHGlobalAnsi(filePath);
+            bool result = m_packingWrapper.AddElement((void*)path, true);
+            Marshal.FreeHGlobal(path);
+            return result;
         }
 
         public unsafe bool RemoveElement(string fileName)
         {
-            return m_packingWrapper.RemoveFile((void*)Marshal.StringToHGlobalAnsi(fileName));
-
+            IntPtr name = Marshal.StringToHGlobalAnsi(fileName);
+            bool result = m_packingWrapper.RemoveFile((void*)name);
+            Marshal.FreeHGlobal(name);
+            return result;
         }
 
         public bool WriteIndex()
@@ -129,7 +134,10 @@ namespace PRIRAVIO.Lineage1
             sbyte* sourcePtr = (sbyte*)Marshal.StringToHGlobalAnsi(sourcePath).ToPointer();
 
             // Returns the native result unchanged. False is the only failure signal here.
-            return global::PackingLibrary.PackingWrapper.DecompressByGzipToFile(destPtr, sourcePtr);
+            bool result = global::PackingLibrary.PackingWrapper.DecompressByGzipToFile(destPtr, sourcePtr);
+            Marshal.FreeHGlobal((IntPtr)destPtr);
+            Marshal.FreeHGlobal((IntPtr)sourcePtr);
+            return result;
         }
 
         public static unsafe bool DecompressByBrotliToFile(string destPath, string sourcePath)
@@ -137,7 +145,10 @@ namespace PRIRAVIO.Lineage1
             sbyte* destPtr = (sbyte*)Marshal.StringToHGlobalAnsi(destPath).ToPointer();
             sbyte* sourcePtr = (sbyte*)Marshal.StringToHGlobalAnsi(sourcePath).ToPointer();        
 
-            return global::PackingLibrary.PackingWrapper.DecompressByBrotliToFile(destPtr, sourcePtr);
+            bool result = global::PackingLibrary.PackingWrapper.DecompressByBrotliToFile(destPtr, sourcePtr);
+            Marshal.FreeHGlobal((IntPtr)destPtr);
+            Marshal.FreeHGlobal((IntPtr)sourcePtr);
+            return result;
         }
     }
 }
