@@ -118,20 +118,20 @@ namespace PRIRAVIO.Lineage1
 
         public LineageUpdateOverview GetUpdateOverview()
         {
-            LineageUpdateOverview ololu = new LineageUpdateOverview();
+            LineageUpdateOverview overview = new LineageUpdateOverview();
 
             DownloadInfo downloadInfo = m_networkModule.GetFileCount();
-            ololu.DownloadFileCount = downloadInfo.MainFileCount + downloadInfo.ResFileCount;
-            ololu.PackingFileCount = downloadInfo.PackFileCount + m_packingModule.GetFileCount();
+            overview.DownloadFileCount = downloadInfo.MainFileCount + downloadInfo.ResFileCount;
+            overview.PackingFileCount = downloadInfo.PackFileCount + m_packingModule.GetFileCount();
 
-            return ololu;
+            return overview;
         }
 
         public LineageRecoveryOverview GetRecoveryOverview()
         {
-            LineageRecoveryOverview olro = new LineageRecoveryOverview();
-            olro.RecoveryFileCount = m_networkModule.GetRecoveryFileCount();
-            return olro;
+            LineageRecoveryOverview overview = new LineageRecoveryOverview();
+            overview.RecoveryFileCount = m_networkModule.GetRecoveryFileCount();
+            return overview;
         }
 
         public void RestoreExecutableFiles()
