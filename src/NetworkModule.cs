@@ -57,7 +57,7 @@ namespace PRIRAVIO.Lineage1
         /// <summary>
         /// Send and receive timeouts in milliseconds, which is three seconds.
         /// </summary>
-        private const int TIME_OUT_SECOND = 1000 * 3;
+        private const int TIME_OUT_MILLISECOND = 1000 * 3;
 
         private bool m_isDownloadDone = false;
         private bool m_isCanceled = false;
@@ -323,8 +323,8 @@ namespace PRIRAVIO.Lineage1
             try
             {
                 m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                m_sock.ReceiveTimeout = TIME_OUT_SECOND;
-                m_sock.SendTimeout = TIME_OUT_SECOND;
+                m_sock.ReceiveTimeout = TIME_OUT_MILLISECOND;
+                m_sock.SendTimeout = TIME_OUT_MILLISECOND;
                 IPEndPoint addrDNS = null;
                 try
                 {

@@ -16,10 +16,10 @@ namespace PRIRAVIO.Lineage1
 
         public bool IsWaiting(NetworkModule.DownloadMode currentState)
         {
-            // The limit is ToMinute(5) / 5 = 300 / 5 = 60 consecutive failures. At 5 seconds per
+            // The limit is ToSecond(5) / 5 = 300 / 5 = 60 consecutive failures. At 5 seconds per
             // wait, that allows about five minutes of retrying. States before COMPRESSION_METHOD,
             // where the file count has not arrived yet, never wait.
-            if ((m_continualSuspendCount == ToMinute(5) / 5) || (int)currentState < (int)NetworkModule.DownloadMode.COMPRESSION_METHOD)
+            if ((m_continualSuspendCount == ToSecond(5) / 5) || (int)currentState < (int)NetworkModule.DownloadMode.COMPRESSION_METHOD)
             {
                 return false;
             }
@@ -37,9 +37,9 @@ namespace PRIRAVIO.Lineage1
             return second * 1000;
         }
 
-        private int ToMinute(int second)
+        private int ToSecond(int minute)
         {
-            return second * 60;
+            return minute * 60;
         }
     }
 }
