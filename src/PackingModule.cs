@@ -14,7 +14,7 @@ namespace PRIRAVIO.Lineage1
         /// Longest file name length that is packed. Longer names stay on disk and are reported only
         /// on dev servers.
         /// </summary>
-        public const int MAX_FILE_SIZE = 100;
+        public const int MAX_FILE_NAME_LENGTH = 100;
 
         private L1UpdateProvider.StatusProgress m_packingProgress = null;
         private L1UpdateProvider.StatusProgress m_optimizingProgress = null;
@@ -281,7 +281,7 @@ namespace PRIRAVIO.Lineage1
                         packedFiles.Add(info.FullName);
                         m_updater.PrintLog("Remove - " + info.FullName);
                     }
-                    else if (info.Name.Length <= MAX_FILE_SIZE)
+                    else if (info.Name.Length <= MAX_FILE_NAME_LENGTH)
                     {
                         // Only files the library accepts are deleted later; refused files stay on
                         // disk.
@@ -293,7 +293,7 @@ namespace PRIRAVIO.Lineage1
                     }
                     else if (m_isDevServer)
                     {
-                        m_updater.AddExceptionalStatus(ExceptionCode.EXCEED_FILE_NAME, string.Format("{0}파일명이 {1}자를 초과합니다. {1}자 이하로 변경하여 주세요.", info.Name, PackingModule.MAX_FILE_SIZE));
+                        m_updater.AddExceptionalStatus(ExceptionCode.EXCEED_FILE_NAME, string.Format("{0}파일명이 {1}자를 초과합니다. {1}자 이하로 변경하여 주세요.", info.Name, PackingModule.MAX_FILE_NAME_LENGTH));
                     }
 
                     if(m_packingProgress != null)

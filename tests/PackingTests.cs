@@ -94,7 +94,7 @@ namespace PRIRAVIO.Lineage1.Tests
         [Fact]
         public void ANameOverAHundredCharactersStaysAndIsReportedOnlyOnADevServer()
         {
-            string longName = new string('n', PackingModule.MAX_FILE_SIZE + 1);
+            string longName = new string('n', PackingModule.MAX_FILE_NAME_LENGTH + 1);
             foreach (ServerType serverType in new[] { ServerType.LIVE_KOREA, ServerType.SANDBOX_BETA })
             {
                 Launcher launcher = new Launcher();
