@@ -328,7 +328,7 @@ namespace PRIRAVIO.Lineage1
                 IPEndPoint addrDNS = null;
                 try
                 {
-                    addrDNS = SetIpAddress(m_updateHost1);
+                    addrDNS = GetIpEndPoint(m_updateHost1);
                 }
                 catch (SocketException) when (string.IsNullOrEmpty(m_updateHost2) == false)
                 {
@@ -338,7 +338,7 @@ namespace PRIRAVIO.Lineage1
                 // or resolves to no address, not when the connect fails.
                 if (addrDNS == null)
                 {
-                    addrDNS = SetIpAddress(m_updateHost2);
+                    addrDNS = GetIpEndPoint(m_updateHost2);
                 }
                 m_sock.Connect(addrDNS);
             }
@@ -357,7 +357,7 @@ namespace PRIRAVIO.Lineage1
             if (m_sock != null) m_sock.Close();
         }
 
-        private IPEndPoint SetIpAddress(string updateHost)
+        private IPEndPoint GetIpEndPoint(string updateHost)
         {
             if (updateHost == null || updateHost == "")
             {
@@ -563,7 +563,7 @@ namespace PRIRAVIO.Lineage1
             {
                 if (m_launcherFiles.NeedToLoad() && m_launcherFiles.Load())
                 {
-                    m_fileCountInfo = GetFileCountFromUpdated();
+                    m_fileCountInfo = GetFileCountFromUpdateD();
                     m_launcherFiles.FinishLoad();
                 }
             }
@@ -577,7 +577,7 @@ namespace PRIRAVIO.Lineage1
         /// 
         /// | Return value(4) | Data ... ~ |
         /// </summary>
-        private DownloadInfo GetFileCountFromUpdated()
+        private DownloadInfo GetFileCountFromUpdateD()
         {
             DownloadInfo downloadInfo = new DownloadInfo();
 
