@@ -100,10 +100,6 @@ namespace PRIRAVIO.Lineage1
             // but not checked.
             if (m_network.Recieve(ref header, 1 + 4) != -1)
             {
-                byte[] headerPayload = new byte[1]
-                {
-                    header[0]
-                };
                 int bodySize = NetworkUtil.ToInteger(header, 1);
 
                 // body : file count(4byte)
@@ -197,10 +193,9 @@ namespace PRIRAVIO.Lineage1
         /// </summary>
         private void WriteString(ref BinaryWriter writer, string str)
         {
-            string typeName = str;
-            for (int i = 0; i < typeName.Length; ++i)
+            for (int i = 0; i < str.Length; ++i)
             {
-                char ch = typeName[i];
+                char ch = str[i];
                 writer.Write(ch);
             }
             writer.Write('\0'); // null character

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using PackingLibrary;
 
 namespace PRIRAVIO.Lineage1

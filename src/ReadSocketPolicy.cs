@@ -19,7 +19,7 @@ namespace PRIRAVIO.Lineage1
             // The limit is ToSecond(5) / 5 = 300 / 5 = 60 consecutive failures. At 5 seconds per
             // wait, that allows about five minutes of retrying. States before COMPRESSION_METHOD,
             // where the file count has not arrived yet, never wait.
-            if ((m_continualSuspendCount == ToSecond(5) / 5) || (int)currentState < (int)NetworkModule.DownloadMode.COMPRESSION_METHOD)
+            if ((m_continualSuspendCount == ToSecond(5) / 5) || currentState < NetworkModule.DownloadMode.COMPRESSION_METHOD)
             {
                 return false;
             }
