@@ -98,13 +98,13 @@ namespace PRIRAVIO.Lineage1
             byte[] header = null;
             // The response is 1 type byte followed by a 4-byte body size. The type byte is read
             // but not checked.
-            if (m_network.Recieve(ref header, 1 + 4) != -1)
+            if (m_network.Recieve(ref header, 1 + 4) != NetworkModule.SOCKET_ERROR)
             {
                 int bodySize = NetworkUtil.ToInteger(header, 1);
 
                 // body : file count(4byte)
                 byte[] body = null;
-                if(m_network.Recieve(ref body, bodySize) != -1 && body.Length != 0)
+                if(m_network.Recieve(ref body, bodySize) != NetworkModule.SOCKET_ERROR && body.Length != 0)
                 {
                     return NetworkUtil.ToInteger(body, 0);
                 }
