@@ -397,14 +397,14 @@ namespace PRIRAVIO.Lineage1
 
         public bool AddElement(string filePath)
         {
-            int libraryIndex = GetHashCount(GetFileNameFromPath(filePath));
+            int libraryIndex = GetHashIndex(GetFileNameFromPath(filePath));
             // New files only go to split parts, never to the single archive.
             return (m_packingLibraries[libraryIndex] as PackingLibrary).AddElement(filePath);
         }
 
         public bool RemoveElement(string fileName)
         {
-            int libraryIndex = GetHashCount(fileName);
+            int libraryIndex = GetHashIndex(fileName);
             bool result = (m_packingLibraries[libraryIndex] as PackingLibrary).RemoveElement(fileName);
 
             if (IsUsedNonSplitPack())
@@ -475,7 +475,7 @@ namespace PRIRAVIO.Lineage1
         /// Sum of the character codes mod the part count. For "ab", 97 + 98 = 195, and 195 % 16 =
         /// 3. The same name always goes to the same part.
         /// </summary>
-        private int GetHashCount(string name)
+        private int GetHashIndex(string name)
         {
             int result = 0;
 
